@@ -1,0 +1,8 @@
+namespace SolvaRio.Installer.WinServices;
+
+public class RestartRequiredException : Exception
+{
+    public RestartRequiredException(string message) : base(message)
+    {
+    }
+}

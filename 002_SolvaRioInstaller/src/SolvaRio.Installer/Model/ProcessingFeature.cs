@@ -1,0 +1,6 @@
+namespace SolvaRio.Installer.Model;
+
+public class ProcessingFeature : IFeature
+{
+	public ProcessingFeature() { }
+}

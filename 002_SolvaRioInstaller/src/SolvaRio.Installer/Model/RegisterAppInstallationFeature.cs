@@ -1,0 +1,6 @@
+namespace SolvaRio.Installer.Model;
+
+public class RegisterAppInstallationFeature : IFeature
+{
+	public RegisterAppInstallationFeature() { }
+}

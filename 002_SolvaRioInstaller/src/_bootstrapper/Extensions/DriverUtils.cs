@@ -1,0 +1,26 @@
+using System;
+using System.Management;
+
+namespace SolvaRio.Installer
+{
+    public static class DriverUtils
+    {
+        public static bool IsDriverInstalled(string expectedDeviceId, string minimalVersion)
+        {
+            Version minimalVersionParsed = new Version(minimalVersion);
+
+            using (var searcher = new ManagementObjectSearcher("select DeviceID, DriverVersion from Win32_PnPSignedDriver"))
+                foreach (var obj in searcher.Get())
+                {
+                    var deviceId = (string?)obj.Properties["DeviceID"]?.Value;
+                    if(deviceId!.StartsWith(expectedDeviceId))
+                    {
+                        var driverVersion = (string?)obj.Properties["DriverVersion"]?.Value;
+                        return new Version(driverVersion!) >= minimalVersionParsed;
+                    }
+                }
+
+            return false;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace SolvaRio.Installer.UI;
+
+public static class Settings
+{
+    public static string? DefaultChannel { get; set; }
+}

@@ -1,0 +1,10 @@
+using System.Windows;
+
+namespace SolvaRio.Installer.UI.Converters;
+
+public sealed class BooleanToVisibilityConverter : BooleanConverter<Visibility>
+{
+    public BooleanToVisibilityConverter(): base(Visibility.Visible, Visibility.Collapsed)
+    {
+    }
+}

@@ -1,0 +1,5 @@
+namespace SolvaRio.Installer.UI.Models.Messages;
+
+public class CloseWaitPopupMessage
+{
+}

@@ -1,0 +1,6 @@
+namespace SolvaRio.Installer.UI.Models.Messages;
+
+public class InstallationAppClosedMessage
+{
+    public string ProductCode { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace SolvaRio.Installer.UI.Models.Messages;
+
+public class InstallationSettingsErrorMessage
+{
+    public string MessageText { get; set; }
+}

@@ -1,0 +1,5 @@
+namespace SolvaRio.Installer.UI.Models.Messages;
+
+internal class OpenDownloadFolderMessage
+{
+}

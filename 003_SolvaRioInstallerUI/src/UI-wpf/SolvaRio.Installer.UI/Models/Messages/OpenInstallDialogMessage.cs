@@ -1,0 +1,11 @@
+using SolvaRio.Installer.Models;
+using SolvaRio.Licensing.Models;
+
+namespace SolvaRio.Installer.UI.Models.Messages;
+
+public class OpenInstallDialogMessage
+{
+    public string ProductCode { get; set; }
+    public InstallerFlowMode Mode { get; set; }
+    public string Channel { get; set; }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace SolvaRio.Installer.UI.Models.Messages;
+
+public class RemoveLicenseMessage
+{
+    public Guid SerialNumber { get; set; }
+}

@@ -1,0 +1,3 @@
+namespace SolvaRio.Installer.UI.Models.Messages;
+
+internal class StopLicenseOperationMessage {}
