@@ -1,0 +1,71 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace SolvaRio.Tests;
+
+// Запускает stubs/license-server (всегда отказывает) на свободном порту 127.0.0.1
+public sealed class LicenseServerStub : IDisposable
+{
+    private readonly Process _process;
+
+    private LicenseServerStub(Process process, int port)
+    {
+        _process = process;
+        Uri = $"http://127.0.0.1:{port}/";
+    }
+
+    public string Uri { get; }
+
+    public static LicenseServerStub Start()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var process = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(RepoRoot(), "stubs", "license-server", "license_server.py")} --port {port}")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        process.StandardOutput.ReadLine();
+        return new LicenseServerStub(process, port);
+    }
+
+    public static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
+
+    public void Dispose()
+    {
+        _process.Kill();
+        _process.Dispose();
+    }
+}
+
+public class ListLogger<T> : ILogger<T>
+{
+    public List<Exception> Exceptions { get; } = new();
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(LogLevel logLevel) => true;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+    {
+        if (exception != null)
+            lock (Exceptions) Exceptions.Add(exception);
+    }
+}
+
+public class CallbackLoggerProvider(Action<string> callback) : ILoggerProvider, ILogger
+{
+    public ILogger CreateLogger(string categoryName) => this;
+
+    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+    public bool IsEnabled(LogLevel logLevel) => true;
+
+    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) => callback(formatter(state, exception));
+
+    public void Dispose() { }
+}
