@@ -46,6 +46,9 @@ public abstract class BaseInstallerController : IController
         };
     }
 
+    // The console installer has nothing of its own to set up before it starts; the UI's controller installs or updates itself here
+    public virtual Task InitInstallersAsync(string channel, CancellationToken ct) => Task.CompletedTask;
+
     public async Task InstallOrUpdateKnownProductsAsync(CancellationToken ct)
     {
         foreach (var appCode in _options.Products)

@@ -44,7 +44,7 @@ public abstract class BaseLicenseController : ILicenseController
             descriptors = new[] { new ProductInstanceDescriptor { Hardware = _hardwareInfo } };
         }
 
-        var container = await _renewClient.RenewSafeAsync(item.SerialNumber, descriptors, null, ct);
+        var container = await _renewClient.RenewAsync(item.SerialNumber, descriptors, null, ct);
         _storage.Update(null, item.SerialNumber, container);
     }
 

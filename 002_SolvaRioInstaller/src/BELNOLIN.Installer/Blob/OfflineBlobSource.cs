@@ -1,7 +1,7 @@
 using SolvaRio.Installer.Commands;
 using SolvaRio.Installer.Json;
 using SolvaRio.Installer.Model;
-using SolvaRio.Installer.Validation;
+using File = System.IO.File;
 using Microsoft.Extensions.Options;
 using System;
 using System.Collections.Generic;

@@ -4,9 +4,9 @@ using System.Reflection.PortableExecutable;
 
 namespace SolvaRio.Installer
 {
-    public class PathExt
+    public static class PathExt
     {
-        public static bool IsEqual(string path1, string path2)
+        public static bool IsEqual(this string path1, string path2)
         {
             if (path1 == null && path2 == null)
                 return true;
@@ -16,7 +16,7 @@ namespace SolvaRio.Installer
             return String.Compare(Path.GetFullPath(path1).TrimEnd('\\'), Path.GetFullPath(path2).TrimEnd('\\'), StringComparison.InvariantCultureIgnoreCase) == 0;
         }
 
-        public static bool IsEqualRelPath(string path1, string path2)
+        public static bool IsEqualRelPath(this string path1, string path2)
         {
             if (path1 == null && path2 == null)
                 return true;

@@ -1,6 +1,5 @@
 using SolvaRio.Extensions;
 using SolvaRio.Installer.Commands;
-using SolvaRio.Installer.Extract;
 using SolvaRio.Installer.Json;
 using SolvaRio.Installer.Model;
 using Microsoft.Extensions.Logging;

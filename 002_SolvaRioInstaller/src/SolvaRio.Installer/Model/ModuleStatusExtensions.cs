@@ -16,6 +16,10 @@ public static class ModuleStatusExtensions
 		return moduleStatus is ModuleStatus.Required or ModuleStatus.Enabled;
 	}
 
+	public static bool IsRequired(this ModuleStatus moduleStatus) => moduleStatus.ToActualStatus() == ModuleStatus.Required;
+
+	public static bool IsDisabled(this ModuleStatus moduleStatus) => !moduleStatus.ToActualStatus().IsEnabled();
+
 	/// <summary>
 	/// Applies status from another module
 	/// </summary>
@@ -46,7 +50,7 @@ public static class ModuleStatusExtensions
 		return status;
 	}
 
-	public static HandlerOptionsModule? EvaluateHandlerOptionModule(string moduleCode, Product product, LocalConfiguration.Product? localProduct, HandlerOptions userOptions,
+	public static HandlerOptionsModule? EvaluateHandlerOptionModule(this string moduleCode, Product product, LocalConfiguration.Product? localProduct, HandlerOptions userOptions,
 		ILogger? logger, ProcessType type)
 	{
 		if (userOptions == null)

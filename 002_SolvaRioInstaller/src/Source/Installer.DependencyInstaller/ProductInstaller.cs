@@ -7,7 +7,6 @@ using SolvaRio.Extensions;
 using SolvaRio.Installer.Commands;
 using SolvaRio.Installer.Json;
 using SolvaRio.Installer.Model;
-using SolvaRio.Installer.Utils;
 using SolvaRio.Licensing.AppServices;
 
 namespace SolvaRio.Installer;

@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using SolvaRio.Extensions;
 using SolvaRio.Installer.Model;
+using File = System.IO.File;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -3,7 +3,7 @@ using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
 using SolvaRio.Installer.Model;
-using ProductComposer;
+using static SolvaRio.Installer.ProductComposer;
 
 namespace SolvaRio.Installer.Commands
 {

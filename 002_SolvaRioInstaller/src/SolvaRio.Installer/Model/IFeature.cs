@@ -1,0 +1,5 @@
+namespace SolvaRio.Installer.Model;
+
+public interface IFeature
+{
+}

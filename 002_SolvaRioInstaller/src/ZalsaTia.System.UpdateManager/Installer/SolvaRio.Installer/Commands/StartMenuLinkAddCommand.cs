@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using Microsoft.Extensions.Logging;
+
+namespace SolvaRio.Installer.Commands
+{
+    public class StartMenuLinkAddCommand : LinkAddBaseCommand
+    {
+        public override CommandStage Priority { get; } = CommandStage.Configuring;
+
+        public StartMenuLinkAddCommand(InstallerDiagnostics<StartMenuLinkAddCommand>? diag = null) : base(diag)
+        {
+        }
+
+        protected override string GetLinkPath()
+        {
+            var dir = Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms);
+            if (!string.IsNullOrEmpty(LinkSubDirectory))
+            {
+                dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), LinkSubDirectory);
+                if (!Directory.Exists(dir))
+                {
+                    DirectoryExt.CreateUnattended(new DirectoryInfo(dir));
+                }
+            }
+
+            var linkPath = Path.Combine(dir, Caption + ".lnk");
+            if (File.Exists(linkPath) && !ForceCreate)
+            {
+                if (ShellLinkUtils.CheckTargetsSameAsLink(linkPath, ExePath))
+                {
+                    Skipping = true;
+                }
+                else if (!string.IsNullOrEmpty(BackupCaption))
+                {
+                    linkPath = Path.Combine(dir, BackupCaption + ".lnk");
+                }
+            }
+
+            return linkPath;
+        }
+
+        public override string ToString()
+        {
+            return $"StartMenuLink Add {LinkPath}" + (Skipping ? " skipping, already exists" : string.Empty);
+        }
+    }
+}
