@@ -69,3 +69,52 @@ public class CallbackLoggerProvider(Action<string> callback) : ILoggerProvider, 
 
     public void Dispose() { }
 }
+
+// Раздаёт папку как статический сервер дистрибутивов (PLAN.md) на 127.0.0.1; Requests — пути запросов
+public sealed class StaticFileServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly string _root;
+
+    public StaticFileServer(string root)
+    {
+        _root = root;
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Uri = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        _listener.Prefixes.Add(Uri);
+        _listener.Start();
+        _ = ServeAsync();
+    }
+
+    public string Uri { get; }
+
+    public List<string> Requests { get; } = new();
+
+    private async Task ServeAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try { context = await _listener.GetContextAsync(); }
+            catch (Exception) { return; }
+            var path = context.Request.Url!.AbsolutePath;
+            lock (Requests) Requests.Add(path);
+            var file = Path.Combine(_root, System.Uri.UnescapeDataString(path).TrimStart('/'));
+            if (File.Exists(file))
+            {
+                var bytes = await File.ReadAllBytesAsync(file);
+                context.Response.ContentLength64 = bytes.Length;
+                await context.Response.OutputStream.WriteAsync(bytes);
+            }
+            else
+            {
+                context.Response.StatusCode = 404;
+            }
+            context.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+}

@@ -285,12 +285,13 @@ namespace SolvaRio.Installer.UI
 
                             await _installerController.InstallAsync(
                                 productCode: message.ProductCode,
-                                oauth2Client: null,
+                                productVersion: null,
                                 channel: message.Channel,
-                                selectedFeatures: message.Modules,
-                                variables: message.Properties,
-                                productLanguage: null,
-                                cancellationToken: _cts.Token);
+                                modules: message.Modules,
+                                properties: message.Properties,
+                                exePathToStartOnCompleted: null,
+                                requiredProduct: null,
+                                ct: _cts.Token);
                         }
                         finally
                         {
@@ -304,7 +305,7 @@ namespace SolvaRio.Installer.UI
                     await _installerController.UpdateAsync(
                         message.ProductCode, null,
                         null, message.ProductCode == "InstallerUI",
-                        null, CancellationToken.None);
+                        null, false, false, CancellationToken.None);
                     break;
                 case ProcessType.MakeOffline:
                         try
@@ -322,7 +323,7 @@ namespace SolvaRio.Installer.UI
                     break;
                 default:
                     await _installerController.UninstallAsync(
-                        message.ProductCode, CancellationToken.None);
+                        message.ProductCode, false, CancellationToken.None);
                     break;
             }
         }

@@ -39,7 +39,7 @@ public class LicenseController : ILicenseController
 
         _applicationViewModel.LicensesList.Clear();
 
-        var licenses = _storage.GetAll();
+        var licenses = _storage.GetAll(null);
 
         foreach (var license in licenses)
         {
@@ -176,7 +176,7 @@ public class LicenseController : ILicenseController
             return;
         }
         
-        _storage.Add(container.SerialNumber.Value, container);
+        _storage.Add(null, container.SerialNumber.Value, container, null);
 
         WeakReferenceMessenger.Default.Send(new ShowInfoPopupMessage
         {
@@ -245,7 +245,7 @@ public class LicenseController : ILicenseController
             return;
         }
 
-        _storage.Add(serialNumber, container);
+        _storage.Add(null, serialNumber, container, null);
 
         var result = LicenseParser.Parse(container);
         var lic = result.Item1;
@@ -283,7 +283,7 @@ public class LicenseController : ILicenseController
 
     public async Task RemoveAsync(Guid serialNumber, CancellationToken ct)
     {
-        _storage.Remove(serialNumber);
+        _storage.Remove(null, serialNumber);
 
         await ViewAsync(ct);
         
@@ -297,7 +297,7 @@ public class LicenseController : ILicenseController
 
     public async Task RenewAllAsync(CancellationToken ct)
     {
-        var licenses = _storage.GetAll();
+        var licenses = _storage.GetAll(null);
         foreach (var license in licenses) await RenewAsync(license, ct);
 
         await ViewAsync(ct);
@@ -305,7 +305,7 @@ public class LicenseController : ILicenseController
 
     public async Task RenewAsync(Guid serialNumber, CancellationToken ct)
     {
-        var license = _storage.GetAll().FirstOrDefault(a => a.SerialNumber == serialNumber);
+        var license = _storage.GetAll(null).FirstOrDefault(a => a.SerialNumber == serialNumber);
 
         if (license != null)
         {
@@ -352,7 +352,7 @@ public class LicenseController : ILicenseController
 
             var d = LicenseParser.Parse(item.Container);
 
-            _storage.Update(item.SerialNumber, container);
+            _storage.Update(null, item.SerialNumber, container);
         }
         catch (Exception e)
         {

@@ -42,7 +42,7 @@ public static class HostBuilderExtensions
         .ConfigureInstaller(cfg =>
         {
             cfg.UseController<InstallerController>()
-               .UseLicenseController<LicenseController>();
+               .UseLicenseController<Controllers.LicenseController>();
         })
         .SetDefaultChannel();
     }

@@ -12,7 +12,7 @@ namespace SolvaRio.Installer.UI.TemplateSelectors
             {
                 switch (stage)
                 {
-                    case CommandStage.Downloading:
+                    case CommandStage.Download:
                         return element.FindResource("InstallationDownloadingProgressBar") as DataTemplate;
                     default:
                         return element.FindResource("InstallationRegularProgressBar") as DataTemplate;

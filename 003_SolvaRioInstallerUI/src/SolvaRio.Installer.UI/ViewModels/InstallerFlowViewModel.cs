@@ -78,7 +78,7 @@ public partial class InstallerFlowViewModel : ObservableObject
 
     private async Task FillStepsInfoAsync()
     {
-        await _installerController.ViewAsync(_installerFlow.ProductCode, null, _channel);
+        await _installerController.ViewAsync(_installerFlow.ProductCode, null, _channel, CancellationToken.None);
 
         var componentStep = Steps.First(x => x is Steps.ComponentsStep) as Steps.ComponentsStep;
         componentStep.AppName = AppName;

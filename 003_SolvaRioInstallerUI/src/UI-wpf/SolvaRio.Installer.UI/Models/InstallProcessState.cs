@@ -117,7 +117,7 @@ public class InstallProcessState : ObservableObject
     {
         get
         {
-            if (_commandStage != CommandStage.InstallStage)
+            if (_commandStage != CommandStage.Download)
                 return _commandDescription;
 
             if (_totalPackages <= 0)
@@ -134,6 +134,6 @@ public class InstallProcessState : ObservableObject
         }
     }
 
-    public bool IsStoppable => Stage == CommandStage.InstallStage && ProcessType
-        is ProcessType.UpdateInstall or ProcessType.Install or ProcessType.LicenseInstall;
+    public bool IsStoppable => Stage == CommandStage.Download && ProcessType
+        is ProcessType.Update or ProcessType.Install;
 }

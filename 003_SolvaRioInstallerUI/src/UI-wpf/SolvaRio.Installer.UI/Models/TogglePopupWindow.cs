@@ -17,16 +17,16 @@ public static class TogglePopupWindow
     /// </summary>
     /// <param name="name">Имя основного контрола</param>
     /// <param name="parent">Родитель в котором ищется контрол</param>
-    /// <param name="showDelaySeconds">Время через которое закрывается окно</param>
+    /// <param name="delayHideSeconds">Время через которое закрывается окно</param>
     public static async Task Show(string name,
         DependencyObject parent = null,
-        double showDelaySeconds = 0)
+        double delayHideSeconds = 0)
     {
         ChangeControlVisibility(name, parent, true);
 
-        if (showDelaySeconds != 0)
+        if (delayHideSeconds != 0)
         {
-            await Task.Delay(TimeSpan.FromSeconds(showDelaySeconds));
+            await Task.Delay(TimeSpan.FromSeconds(delayHideSeconds));
             Hide(name);
         }
     }

@@ -53,7 +53,7 @@ namespace SolvaRio.Installer.UI.Controllers
             if (restoredProductCodes.Any())
             {
                 _localConfiguration.AvailableProducts.AddRange(restoredProductCodes);
-                StoreLocalConfiguration();
+                _localConfiguration.StoreLocalConfiguration();
             }
             _options.Products.AddRange(_localConfiguration.AvailableProducts.Where(x => !_options.Products.Contains(x)).Select(x => x));
         }
@@ -87,7 +87,7 @@ namespace SolvaRio.Installer.UI.Controllers
                 var localProductInstaller = _localConfiguration.InstalledProducts?.FirstOrDefault(a => a.Code == productCode);
                 if (localProductInstaller == null)
                 {
-                    await InstallAsync(productCode, null, channel, null, null, null, ct);
+                    await InstallAsync(productCode, null, channel, null, null, null, null, ct);
                     RestartApp();
                     return;
                 }
@@ -98,7 +98,7 @@ namespace SolvaRio.Installer.UI.Controllers
                     RestartApp();
                     return;
                 }
-                await UpdateAsync(productCode, null, channel, true, null, ct);
+                await UpdateAsync(productCode, null, channel, true, null, false, false, ct);
             }
             catch(Exception)
             {
@@ -106,7 +106,7 @@ namespace SolvaRio.Installer.UI.Controllers
             }
         }
 
-        public override async Task InstallAsync(string? productCode, string? productVersion, string? channel, Dictionary<string, bool>? modules, Dictionary<string, string>? properties, string? exePathToStartOnCompleted, CancellationToken ct)
+        public override async Task InstallAsync(string? productCode, string? productVersion, string? channel, Dictionary<string, bool>? modules, Dictionary<string, string>? properties, string? exePathToStartOnCompleted, RequiredProduct? requiredProduct, CancellationToken ct)
         {
             channel ??= Settings.DefaultChannel;
             try
@@ -115,7 +115,7 @@ namespace SolvaRio.Installer.UI.Controllers
                 {
                     foreach (var x in _options.Products)
                     {
-                        await InstallAsync(x, null, channel, modules, properties, null, ct);
+                        await InstallAsync(x, null, channel, modules, properties, null, requiredProduct, ct);
                     }
                     return;
                 }
@@ -157,7 +157,7 @@ namespace SolvaRio.Installer.UI.Controllers
                 if (productRef.Guid == Product.InstallerUIGuid)
                 {
                     var updaterProductRef = await _blobSource.GetProductRefAsync("InstallerSelfUpdater", null, channel, ct);
-                    await InstallProductAsync(updaterProductRef, channel, _localConfiguration.InstalledProducts?.FirstOrDefault(x => x.Code == "InstallerSelfUpdater"), null, null, ct);
+                    await InstallProductAsync(updaterProductRef, channel, _localConfiguration.InstalledProducts?.FirstOrDefault(x => x.Code == "InstallerSelfUpdater"), null, null, false, false, ct);
                 }
 
                 await InstallProductCore(productCode, productRef, app, localProduct, ProcessType.Install, modules, properties, channel, ct);
@@ -180,7 +180,7 @@ namespace SolvaRio.Installer.UI.Controllers
             var progress = _serviceProvider.GetService<IProductHandlerProgress>();
             ((ProductHandlerUIProgress)progress).ProcessType = processType;
 
-            await InstallProductAsync(productRef, channel, localProduct, modules, properties, ct);
+            await InstallProductAsync(productRef, channel, localProduct, modules, properties, false, false, ct);
 
             localProduct = _localConfiguration.InstalledProducts?.FirstOrDefault(a => a.Code == productCode);
             var product = JsonProductSerializer.Deserialize(localProduct.Manifest);
@@ -194,7 +194,7 @@ namespace SolvaRio.Installer.UI.Controllers
             await ViewAllAsync(channel, ct);
         }
 
-        protected override async Task MakeOfflineCoreAsync(string productCode, string? productVersion, string? channel, CancellationToken ct)
+        public override async Task MakeOfflineAsync(string productCode, string? productVersion, string? channel, CancellationToken ct)
         {
             var offlineSource = _serviceProvider.GetRequiredService<OfflineBlobSource>();
             var cloudSource = _serviceProvider.GetRequiredService<CloudBlobSource>();
@@ -402,13 +402,13 @@ namespace SolvaRio.Installer.UI.Controllers
             p.Start();
         }
 
-        public override async Task UninstallAsync(string? productCode, CancellationToken ct)
+        public override async Task UninstallAsync(string? productCode, bool isServiceMode, CancellationToken ct)
         {
             if (productCode is null)
             {
                 foreach (var x in _options.Products)
                 {
-                    await UninstallAsync(x, ct);
+                    await UninstallAsync(x, isServiceMode, ct);
                 }
                 return;
             }
@@ -437,14 +437,14 @@ namespace SolvaRio.Installer.UI.Controllers
 
             if (productInstalled.Modules != null)
             {
-                handlerOptions.Modules ??= new Dictionary<string, bool>();
+                handlerOptions.Modules ??= new List<HandlerOptionsModule>();
                 foreach (var x in productInstalled.Modules)
                 {
-                    handlerOptions.Modules[x.Key] = x.Value;
+                    handlerOptions.Modules.Add(new HandlerOptionsModule { ModuleCode = x.Key, IsEnabled = x.Value });
                 }
             }
 
-            var handler = new ProductUninstaller(_serviceProvider, _serviceProvider.GetRequiredService<ILogger<ProductUninstaller>>(), _serviceProvider.GetRequiredService<ICurrentUser>(), product, handlerOptions, _serviceProvider.GetService<InstallerDiagnostics<ProductUninstaller>>());
+            var handler = new ProductUninstaller(_serviceProvider, _serviceProvider.GetRequiredService<ILogger<ProductUninstaller>>(), _serviceProvider.GetRequiredService<ICurrentUser>(), product, handlerOptions, _localConfiguration, _serviceProvider.GetService<InstallerDiagnostics<ProductUninstaller>>());
             handler.Progress = _serviceProvider.GetService<IProductHandlerProgress>();
 
             try
@@ -459,7 +459,7 @@ namespace SolvaRio.Installer.UI.Controllers
 
                 _applicationViewModel.InstalledApps.Remove(app);
                 _localConfiguration.InstalledProducts.Remove(productInstalled);
-                StoreLocalConfiguration();
+                _localConfiguration.StoreLocalConfiguration();
 
                 await ViewAllAsync(Settings.DefaultChannel, ct);
             }
@@ -507,7 +507,7 @@ namespace SolvaRio.Installer.UI.Controllers
             }
         }
 
-        public override async Task UpdateAsync(string? productCode, string? productVersion, string? channel, bool isServiceMode, string? exePathToStartOnCompleted, CancellationToken ct)
+        public override async Task UpdateAsync(string? productCode, string? productVersion, string? channel, bool isServiceMode, string? exePathToStartOnCompleted, bool prepareUpdate, bool noDownload, CancellationToken ct)
         {
             ProductRef? productRef = null;
             try
@@ -520,7 +520,7 @@ namespace SolvaRio.Installer.UI.Controllers
                     }
                     foreach (var x in _localConfiguration.InstalledProducts)
                     {
-                        await UpdateAsync(x.Code, null, channel, isServiceMode, null, ct);
+                        await UpdateAsync(x.Code, null, channel, isServiceMode, null, prepareUpdate, noDownload, ct);
                     }
                     return;
                 }
@@ -646,7 +646,7 @@ namespace SolvaRio.Installer.UI.Controllers
             }
             var productUpdater = JsonProductSerializer.Deserialize(localProductUpdater.Manifest);
             var productUpdaterPath = Path.Combine(ProductHandler.InterpolateString(null, productUpdater, new HandlerOptions(), productUpdater.ProductEntrypoint));
-            if (!File.Exists(productUpdaterPath))
+            if (!System.IO.File.Exists(productUpdaterPath))
             {
                 WeakReferenceMessenger.Default.Send(new InstallationProcessErrorMessage()
                 {
@@ -774,6 +774,42 @@ namespace SolvaRio.Installer.UI.Controllers
                     });
                 }
             }
+        }
+
+        public override async Task VerifyAsync(CancellationToken ct)
+        {
+            var offlineSource = _serviceProvider.GetRequiredService<OfflineBlobSource>();
+            foreach (var productRef in await offlineSource.GetProductRefsAsync(ct))
+            {
+                var product = await offlineSource.GetProductAsync(productRef, ct);
+                if (product.Blobs.Any(x => !offlineSource.ValidateBlob(product, x.Key, x.Value)))
+                {
+                    throw new InstallerException($"Offline installer \"{productRef.Code}\" corrupted. Run \"Make offline installer\" again");
+                }
+            }
+        }
+
+        public override Task FeedViewAsync(CancellationToken cancellationToken)
+        {
+            foreach (var feed in GetFeeds())
+            {
+                _logger.LogInformation($"Feed: {feed.Code} | {feed.Uri}");
+            }
+            return Task.CompletedTask;
+        }
+
+        public override async Task<int> CheckForUpdatesAsync(string productCode, CancellationToken ct)
+        {
+            var localProducts = _localConfiguration.InstalledProducts?.Where(x => productCode == null || x.Code == productCode).ToList() ?? new List<LocalConfiguration.Product>();
+            foreach (var local in localProducts)
+            {
+                var productRef = await _blobSource.GetProductRefAsync(local.Code, null, local.Channel, ct);
+                if (productRef != null && new Version(productRef.Version) > new Version(local.Version))
+                {
+                    return 1;
+                }
+            }
+            return 0;
         }
     }
 }

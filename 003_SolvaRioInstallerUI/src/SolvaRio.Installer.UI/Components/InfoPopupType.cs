@@ -1,0 +1,8 @@
+namespace SolvaRio.Installer.UI.Components;
+
+public enum InfoPopupType
+{
+    Success,
+    Error,
+    Warning
+}

@@ -1,0 +1,5 @@
+namespace SolvaRio.Installer.UI.Models;
+
+public interface IInstallerFlowItemContent
+{
+}

@@ -1,0 +1,7 @@
+namespace SolvaRio.Installer.UI.Models;
+
+public enum InstallerFlowMode
+{
+    Install,
+    Modify
+}

@@ -1,0 +1,8 @@
+namespace SolvaRio.Installer.UI.Models;
+
+public enum InstallingState
+{
+    Idle,
+    InProgress,
+    Completed
+}
