@@ -200,11 +200,12 @@ public class CliTests : IDisposable
     public async Task Feeds_SetViewDelete()
     {
         await Run("feed", "set", "Local", "http://127.0.0.1:1/feed/");
+        var stored = File.ReadAllText(LocalConfiguration.Path);
         var (_, view) = await Run("feed", "view");
         await Run("feed", "delete", "local");
         var (_, afterDelete) = await Run("feed", "view");
 
-        Assert.Contains("http://127.0.0.1:1/feed/", File.ReadAllText(LocalConfiguration.Path).Length > 0 ? view : "");
+        Assert.Contains("http://127.0.0.1:1/feed/", stored);
         Assert.Matches(@"Local\s+\| http://127\.0\.0\.1:1/feed/", view);
         Assert.DoesNotContain("Local", afterDelete);
         Assert.Contains("Primary", afterDelete);

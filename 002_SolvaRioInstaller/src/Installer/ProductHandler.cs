@@ -292,7 +292,7 @@ public abstract class ProductHandler
 
         try
         {
-            return new Mutex(true, _mutexName);
+            return new Mutex(false, _mutexName);
         }
         catch (WaitHandleCannotBeOpenedException e)
         {
