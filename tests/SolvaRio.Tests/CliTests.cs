@@ -1,5 +1,6 @@
 using SolvaRio.Extensions;
 using SolvaRio.Installer;
+using Product = SolvaRio.Installer.Model.Product;
 using SolvaRio.Installer.Model.Configuration;
 using Program = SolvaRio.Installer.Cli.Program;
 
@@ -10,9 +11,10 @@ public sealed class DistributionFixture : IDisposable
 {
     public DistributionFixture()
     {
-        Compose("1.0.0", new() { ["run.sh"] = "echo v1", ["old.txt"] = "old", ["docs/readme.txt"] = "readme" });
-        Compose("2.0.0", new() { ["run.sh"] = "echo v2", ["new.txt"] = "new", ["docs/readme.txt"] = "readme" });
-        File.Copy(Path.Combine(Root, "Demo", "product.2.0.0.json"), Path.Combine(Root, "Demo", "product.json"));
+        Compose("Demo", "1.0.0", Guid.NewGuid(), new() { ["run.sh"] = "echo v1", ["old.txt"] = "old", ["docs/readme.txt"] = "readme" });
+        Compose("Demo", "2.0.0", Guid.NewGuid(), new() { ["run.sh"] = "echo v2", ["new.txt"] = "new", ["docs/readme.txt"] = "readme" });
+        Compose("InstallerSelfUpdater", "1.0.0", Product.InstallerSelfUpdaterGuid, new() { ["run.sh"] = "updater" });
+        Compose("Installer", "1.0.0", Product.InstallerGuid, new() { ["run.sh"] = "installer" }, p => p.RequiredProduct("Demo", "2.0.0"));
         Server = new StaticFileServer(Root);
     }
 
@@ -20,9 +22,9 @@ public sealed class DistributionFixture : IDisposable
 
     public StaticFileServer Server { get; }
 
-    private void Compose(string version, Dictionary<string, string> files)
+    private void Compose(string code, string version, Guid guid, Dictionary<string, string> files, Action<ProductComposer.ProductBuilder>? configure = null)
     {
-        var source = Path.Combine(Root, "src", version);
+        var source = Path.Combine(Root, "src", code, version);
         foreach (var (relPath, text) in files)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(source, relPath))!);
@@ -30,13 +32,14 @@ public sealed class DistributionFixture : IDisposable
         }
 
         using var host = Host.CreateDefaultBuilder().ConfigureComposer().Build();
-        var composer = host.Services.CreateInstance<ProductComposer>(new ProductComposerOptions { OutputPath = Path.Combine(Root, "Demo") });
-        composer.Configure("Demo", Guid.NewGuid(), p => p.Version(version)
-            .Property("targetPath", Path.Combine(Root, "unused"))
+        var composer = host.Services.CreateInstance<ProductComposer>(new ProductComposerOptions { OutputPath = Path.Combine(Root, code) });
+        composer.Configure(code, guid, p => (configure ?? (_ => { }))(p.Version(version)
+            .Property("targetPath", Path.Combine(Root, "targets", code))
             .Property("installerTemp", Path.Combine(Root, "cache"))
-            .ContentModule("Main", "{targetPath}", source, f => f.File("run.sh", a => a.ProductEntrypoint()).File("user.ini", a => a.KeepFile())));
+            .ContentModule("Main", "{targetPath}", source, f => f.File("run.sh", a => a.ProductEntrypoint()).File("user.ini", a => a.KeepFile()))));
         composer.Verify();
         composer.ExecuteAsync(default).GetAwaiter().GetResult();
+        File.Copy(Path.Combine(Root, code, $"product.{version}.json"), Path.Combine(Root, code, "product.json"), true);
     }
 
     public void Dispose()
@@ -124,6 +127,17 @@ public class CliTests : IDisposable
         Assert.Equal((int)ExitCode.GeneralError, older.Code);
         Assert.Contains("must be greater than", older.Output);
         Assert.Equal("echo v2", File.ReadAllText(Path.Combine(_target, "run.sh")));
+    }
+
+    [Fact]
+    public async Task Install_RequiredProductThenSelfUpdaterFirstForTheInstaller()
+    {
+        var (code, _) = await Run("install", "Installer", "--property", $"targetPath={_target}");
+
+        Assert.Equal(0, code);
+        Assert.Equal("installer", File.ReadAllText(Path.Combine(_target, "run.sh")));
+        var installed = File.ReadAllText(LocalConfiguration.Path);
+        Assert.Matches("(?s)\"Code\": \"Demo\".*\"Code\": \"InstallerSelfUpdater\".*\"Code\": \"Installer\"", installed);
     }
 
     [Fact]
