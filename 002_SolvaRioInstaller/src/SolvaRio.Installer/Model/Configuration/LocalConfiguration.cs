@@ -12,7 +12,7 @@ namespace SolvaRio.Installer.Model.Configuration;
 /// </summary>
 public class LocalConfiguration
 {
-	public static string Path { get; set; } = System.IO.Path.Combine(
+	public static string Path { get; internal set; } = System.IO.Path.Combine(
 		Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
 		"DalviVia.net", "Installer",
 		"localsettings.json");
