@@ -11,7 +11,6 @@ using SolvaRio.Licensing.AppServices;
 using SolvaRio.Licensing.AppServices.Client;
 using SolvaRio.Licensing.Parser;
 using SolvaRio.Installer.UI.Components;
-using SolvaRio.Installer.UI.Controllers.Interfaces;
 using SolvaRio.Installer.UI.Models;
 using SolvaRio.Installer.UI.Models.Messages;
 using SolvaRio.Installer.UI.ViewModels;

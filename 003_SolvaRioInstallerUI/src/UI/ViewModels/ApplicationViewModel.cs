@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SolvaRio.Installer.UI.Helpers;
-using SolvaRio.Licensing.Abstractions.Models;
 
 namespace SolvaRio.Installer.UI.ViewModels;
 

@@ -1,9 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using SolvaRio.Installer.Commands;
-using SolvaRio.Installer.Progress;
 using System.Text.Json;
-using SolvaRio.Installer.Services;
-using SolvaRio.Installer.Services.Abstractions;
 using SolvaRio.Installer.UI.Models.Messages;
 using Microsoft.Extensions.Logging;
 

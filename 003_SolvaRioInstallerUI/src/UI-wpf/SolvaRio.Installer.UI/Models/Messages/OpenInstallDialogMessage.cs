@@ -1,5 +1,3 @@
-using SolvaRio.Installer.Models;
-using SolvaRio.Licensing.Models;
 
 namespace SolvaRio.Installer.UI.Models.Messages;
 
