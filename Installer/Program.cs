@@ -34,7 +34,7 @@ public class Program
 
         var productArgument = new Argument<string?>("product", () => null, "Product code (all products when omitted)");
         var versionOption = new Option<string?>("--version", "Product version");
-        var onCompletedOption = new Option<string?>("--onCompleted", "\"<exe> <args>\" to start when completed");
+        var onCompletedOption = new Option<string?>("--onCompleted", "\"<exe> --<name> <value>\" to start when completed");
         var serviceOption = new Option<bool>("--service", "Service mode");
         var modulesOption = new Option<string[]>("--module", "Module to enable or disable: <code>=true|false") { AllowMultipleArgumentsPerToken = true };
         var propertiesOption = new Option<string[]>("--property", "Product property: <name>=<value>") { AllowMultipleArgumentsPerToken = true };

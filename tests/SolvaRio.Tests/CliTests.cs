@@ -147,11 +147,11 @@ public class CliTests : IDisposable
         File.WriteAllText(Path.Combine(_target, "user.ini"), "mine");
         var marker = Path.Combine(_dir, "started");
         var script = Path.Combine(_dir, "on-completed.sh");
-        File.WriteAllText(script, $"#!/bin/sh\ntouch {marker}\n");
+        File.WriteAllText(script, $"#!/bin/sh\necho \"$@\" > {marker}.part && mv {marker}.part {marker}\n");
         File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 
         var before = await Run("check-for-updates", "Demo");
-        var update = await Run("update", "Demo", "--onCompleted", script);
+        var update = await Run("update", "Demo", "--onCompleted", $"{script} --channel beta");
         var after = await Run("check-for-updates");
         var again = await Run("update", "Demo");
 
@@ -165,7 +165,7 @@ public class CliTests : IDisposable
         Assert.Equal(0, again.Code);
         Assert.Contains("Installed version: 2.0.0", again.Output);
         for (var i = 0; i < 50 && !File.Exists(marker); i++) await Task.Delay(100);
-        Assert.True(File.Exists(marker));
+        Assert.Equal("--channel beta", File.ReadAllText(marker).Trim());
     }
 
     [Fact]

@@ -74,6 +74,8 @@ public class KeyParserTests
         Assert.False(result.Success);
         Assert.True(result.Flags.HasFlag(LicenseFlags.VerificationException));
         Assert.Equal(LicenseFlags.WrongFormat, LicenseParser.VerifyProduct2(new LicenseContainer { Data = new byte[] { 1, 0xFF } }, KeyStore.Default, new ProductInstanceDescriptor()).Flags);
+        var online = new KeyWriter().UInt(1).Byte(0b1000_0100).Raw(BitConverter.GetBytes(4_000_000_000L)).Byte(0x81).ToArray();
+        Assert.Equal(LicenseFlags.VerificationException, LicenseParser.VerifyProduct2(new LicenseContainer { Data = KeyWriter.Envelope(online) }, KeyStore.Default, new ProductInstanceDescriptor()).Flags);
     }
 
     [Fact]

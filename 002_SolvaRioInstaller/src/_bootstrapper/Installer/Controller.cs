@@ -272,7 +272,7 @@ namespace SolvaRio.Installer
             {
                 if (!string.IsNullOrWhiteSpace(exePathToStartOnCompleted))
                 {
-                    var parts = exePathToStartOnCompleted.Split("--");
+                    var parts = exePathToStartOnCompleted.Split("--", StringSplitOptions.TrimEntries);
                     using var process = new Process();
                     process.StartInfo.FileName = parts[0];
                     process.StartInfo.WorkingDirectory = Path.GetDirectoryName(parts[0]);

@@ -43,13 +43,9 @@ public static class LicenseParser
             flags |= LicenseFlags.Expired;
         }
 
-        if (key.TokenExpirationUtcTime.HasValue)
+        if (key.TokenExpirationUtcTime < DateTime.UtcNow)
         {
-            flags |= LicenseFlags.Online;
-            if (key.TokenExpirationUtcTime < DateTime.UtcNow)
-            {
-                flags |= LicenseFlags.TokenExpired;
-            }
+            flags |= LicenseFlags.TokenExpired;
         }
 
         if (descriptor.ProductCode == null)
