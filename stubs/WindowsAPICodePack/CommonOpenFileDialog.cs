@@ -1,6 +1,5 @@
 // Stand-in for Microsoft.WindowsAPICodePack.Dialogs (Windows API Code Pack), which no package registry serves here.
-// Only the members InstallDirectoriesStep calls; the dialog itself is WPF's Microsoft.Win32.OpenFolderDialog
-// (or OpenFileDialog when IsFolderPicker is off).
+// Only the members InstallDirectoriesStep calls (it always picks a folder); the dialog itself is WPF's Microsoft.Win32.OpenFolderDialog.
 using System.Windows;
 using Microsoft.Win32;
 
@@ -22,25 +21,13 @@ public class CommonOpenFileDialog
 
     public CommonFileDialogResult ShowDialog(Window ownerWindow)
     {
-        if (IsFolderPicker)
-        {
-            var folderDialog = new OpenFolderDialog { InitialDirectory = InitialDirectory };
-            if (folderDialog.ShowDialog(ownerWindow) != true)
-            {
-                return CommonFileDialogResult.Cancel;
-            }
-
-            FileName = folderDialog.FolderName;
-            return CommonFileDialogResult.Ok;
-        }
-
-        var fileDialog = new OpenFileDialog { InitialDirectory = InitialDirectory };
-        if (fileDialog.ShowDialog(ownerWindow) != true)
+        var folderDialog = new OpenFolderDialog { InitialDirectory = InitialDirectory };
+        if (folderDialog.ShowDialog(ownerWindow) != true)
         {
             return CommonFileDialogResult.Cancel;
         }
 
-        FileName = fileDialog.FileName;
+        FileName = folderDialog.FolderName;
         return CommonFileDialogResult.Ok;
     }
 }

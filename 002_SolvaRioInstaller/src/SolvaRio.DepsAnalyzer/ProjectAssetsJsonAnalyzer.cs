@@ -9,7 +9,7 @@ public static class ProjectAssetsJsonAnalyzer
 {
 	/// <summary>
 	/// For each target framework of the project ("targets" of project.assets.json): the package
-	/// <paramref name="dependencyName"/> with its dependency tree (an empty list when the framework does not use it).
+	/// <paramref name="dependencyName"/> (an empty list when the framework does not use it).
 	/// </summary>
 	public static Dictionary<string, List<Package>> ReadPackagesTree(FileInfo assetsJson, string dependencyName)
 	{
@@ -26,8 +26,7 @@ public static class ProjectAssetsJsonAnalyzer
 
 		foreach (var target in root.GetProperty("targets").EnumerateObject())
 		{
-			var packages = new Dictionary<string, Package>(StringComparer.OrdinalIgnoreCase);
-			var dependencies = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+			var packages = new List<Package>();
 
 			foreach (var entry in target.Value.EnumerateObject())
 			{
@@ -35,28 +34,16 @@ public static class ProjectAssetsJsonAnalyzer
 					continue;
 
 				var (name, version) = SplitKey(entry.Name);
+				if (!string.Equals(name, dependencyName, StringComparison.OrdinalIgnoreCase))
+					continue;
+
 				var libraryPath = libraries.TryGetProperty(entry.Name, out var library) && library.TryGetProperty("path", out var path)
 					? path.GetString()!
 					: (name + "/" + version).ToLowerInvariant();
-				var packagePath = FindPackagePath(packageFolders, libraryPath);
-
-				packages[name] = new Package
-				{
-					Name = name,
-					Version = version,
-					ContentPath = GetContentPath(packagePath, entry.Value)
-				};
-				dependencies[name] = entry.Value.TryGetProperty("dependencies", out var deps)
-					? deps.EnumerateObject().Select(a => a.Name).ToList()
-					: new List<string>();
+				packages.Add(new Package { ContentPath = GetContentPath(FindPackagePath(packageFolders, libraryPath), entry.Value) });
 			}
 
-			foreach (var (name, names) in dependencies)
-				packages[name].Dependencies.AddRange(names.Where(packages.ContainsKey).Select(a => packages[a]));
-
-			result[target.Name] = packages.Values
-				.Where(a => string.Equals(a.Name, dependencyName, StringComparison.OrdinalIgnoreCase))
-				.ToList();
+			result[target.Name] = packages;
 		}
 
 		return result;

@@ -47,13 +47,11 @@ public static class ServiceProviderExtensions
     public static T CreateInstance<T>( this IServiceProvider serviceProvider, params object[] parameters )
         => ActivatorUtilities.CreateInstance<T>( serviceProvider, parameters );
 
-    // Регистрирует T одним экземпляром и под каждым типом из ServiceRegisterAs (без атрибутов — под всеми интерфейсами)
+    // Регистрирует T одним экземпляром и под каждым типом из ServiceRegisterAs
     public static IServiceCollection AddSingletonWithInterfaces<T>( this IServiceCollection services ) where T : class
     {
         services.AddSingleton<T>();
         var serviceTypes = typeof( T ).GetCustomAttributes<ServiceRegisterAsAttribute>().Select( a => a.ServiceType ).ToList();
-        if( serviceTypes.Count == 0 )
-            serviceTypes = typeof( T ).GetInterfaces().ToList();
 
         foreach( var serviceType in serviceTypes )
             services.AddSingleton( serviceType, static k => k.GetRequiredService<T>() );

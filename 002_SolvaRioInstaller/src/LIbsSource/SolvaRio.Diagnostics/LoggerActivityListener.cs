@@ -7,9 +7,9 @@ namespace SolvaRio.Diagnostics;
 
 /// <summary>
 /// Listens to the activities of one <see cref="ActivitySource"/> and writes their start and stop
-/// (with duration, status and tags) to the logger attached to each activity.
+/// (with duration and tags) to the logger attached to each activity.
 /// </summary>
-public sealed class LoggerActivityListener : IDisposable
+public sealed class LoggerActivityListener
 {
     private const string LoggerProperty = "SolvaRio.Diagnostics.Logger";
 
@@ -18,7 +18,7 @@ public sealed class LoggerActivityListener : IDisposable
 
     public LoggerActivityListener(ActivitySource source)
     {
-        _source = source ?? throw new ArgumentNullException(nameof(source));
+        _source = source;
         _listener = new ActivityListener
         {
             ShouldListenTo = s => ReferenceEquals(s, _source),
@@ -44,17 +44,7 @@ public sealed class LoggerActivityListener : IDisposable
 
     private static void OnStopped(Activity activity)
     {
-        if (activity.GetCustomProperty(LoggerProperty) is not ILogger logger)
-        {
-            return;
-        }
-
-        if (activity.Status == ActivityStatusCode.Error)
-        {
-            logger.LogWarning("{Activity} failed after {Duration} ms: {Status} {Tags}",
-                activity.DisplayName, (long)activity.Duration.TotalMilliseconds, activity.StatusDescription, FormatTags(activity));
-        }
-        else if (logger.IsEnabled(LogLevel.Debug))
+        if (activity.GetCustomProperty(LoggerProperty) is ILogger logger && logger.IsEnabled(LogLevel.Debug))
         {
             logger.LogDebug("{Activity} completed in {Duration} ms {Tags}",
                 activity.DisplayName, (long)activity.Duration.TotalMilliseconds, FormatTags(activity));
@@ -63,9 +53,4 @@ public sealed class LoggerActivityListener : IDisposable
 
     private static string FormatTags(Activity activity) =>
         string.Join(", ", activity.TagObjects.Select(a => a.Key + "=" + a.Value));
-
-    public void Dispose()
-    {
-        _listener.Dispose();
-    }
 }

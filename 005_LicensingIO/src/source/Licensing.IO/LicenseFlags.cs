@@ -18,14 +18,11 @@ public enum LicenseFlags
     UpdateDue = 1 << 9,
     Hardware = 1 << 10,
     Domain = 1 << 11,
-    // Признаки ключа, а не ошибки проверки
     Online = 1 << 12,
     Trial = 1 << 13,
 }
 
 public static class LicenseFlagsExtensions
 {
-    private const LicenseFlags Informational = LicenseFlags.Online | LicenseFlags.Trial;
-
-    public static bool IsSuccess(this LicenseFlags flags) => (flags & ~Informational) == LicenseFlags.Valid;
+    public static bool IsSuccess(this LicenseFlags flags) => flags == LicenseFlags.Valid;
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -47,22 +46,7 @@ namespace SolvaRio.Installer.Commands
                 }
 
                 var (fileName, arguments) = SplitCommandLine(entry.UninstallCommand!);
-                using var process = new Process
-                {
-                    StartInfo =
-                    {
-                        FileName = fileName,
-                        Arguments = arguments,
-                        UseShellExecute = false,
-                        CreateNoWindow = true,
-                    }
-                };
-                process.Start();
-                await process.WaitForExitAsync(ct);
-                if (process.ExitCode != 0)
-                {
-                    throw new InstallerException($"Uninstallation of \"{entry.DisplayName}\" failed, exit code {process.ExitCode}");
-                }
+                await new ExecuteCommand { Executable = fileName, Arguments = arguments }.ExecuteAsync(ct);
             }
         }
 
