@@ -1,6 +1,7 @@
 // Пример компоновщика продукта: папка файлов -> публикуемый вывод в <output>/<code>/
 // (zip-блобы и product.json в <version>/, product.<version>.json рядом).
 // dotnet run --project examples/ComposerExample -- <code> <version> <sourceFolder> <outputFolder> <targetPath> <entryPoint> [keepFile ...]
+using Microsoft.Extensions.Hosting;
 using SolvaRio.Extensions;
 using SolvaRio.Installer;
 

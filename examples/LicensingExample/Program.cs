@@ -1,4 +1,7 @@
 // Пример библиотеки лицензирования: хост, внутренний хост которого запускается только с действительным ключом.
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using SolvaRio.Licensing;
 using SolvaRio.Licensing.AppServices;
 using SolvaRio.Licensing.Hardware;
