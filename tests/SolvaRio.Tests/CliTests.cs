@@ -31,7 +31,7 @@ public sealed class DistributionFixture : IDisposable
             File.WriteAllText(Path.Combine(source, relPath), text);
         }
 
-        using var host = Host.CreateDefaultBuilder().ConfigureComposer().Build();
+        using var host = ComposerTests.ComposerHost();
         var composer = host.Services.CreateInstance<ProductComposer>(new ProductComposerOptions { OutputPath = Path.Combine(Root, code) });
         composer.Configure(code, guid, p => (configure ?? (_ => { }))(p.Version(version)
             .Property("targetPath", Path.Combine(Root, "targets", code))
@@ -169,14 +169,17 @@ public class CliTests : IDisposable
     }
 
     [Fact]
-    public async Task InstallKnown_InstallsThenUpdatesControllerProducts()
+    public async Task InstallKnown_InstallsOrUpdatesEachControllerProduct()
     {
         await InstallV1();
-
-        var (code, _) = await Run("install-known");
+        Environment.SetEnvironmentVariable("Controller__Products__1", "InstallerSelfUpdater");
+        int code;
+        try { (code, _) = await Run("install-known"); }
+        finally { Environment.SetEnvironmentVariable("Controller__Products__1", null); }
 
         Assert.Equal(0, code);
         Assert.Equal("echo v2", File.ReadAllText(Path.Combine(_target, "run.sh")));
+        Assert.Contains("\"Code\": \"InstallerSelfUpdater\"", File.ReadAllText(LocalConfiguration.Path));
     }
 
     [Fact]

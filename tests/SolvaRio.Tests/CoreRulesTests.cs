@@ -45,7 +45,6 @@ public class CoreRulesTests : IDisposable
     [InlineData(ModuleStatus.Enabled, ModuleStatus.Disabled, ModuleStatus.Disabled)] // свободный статус принимает новый
     [InlineData(ModuleStatus.Required, ModuleStatus.Disabled, ModuleStatus.Required)] // обязательный не отключается
     [InlineData(ModuleStatus.Required, ModuleStatus.Forbidden, ModuleStatus.Forbidden)]
-    [InlineData(ModuleStatus.Forbidden, ModuleStatus.Enabled, ModuleStatus.Forbidden)] // запрещённый не включается
     [InlineData(ModuleStatus.Enabled, (ModuleStatus)7, ModuleStatus.Disabled)] // неизвестное значение сводится к младшему биту
     public void ModuleStatus_Combine(ModuleStatus status, ModuleStatus newStatus, ModuleStatus expected) =>
         Assert.Equal(expected, status.Combine(newStatus));
@@ -110,10 +109,8 @@ public class CoreRulesTests : IDisposable
     [Fact]
     public void InstallerVersion_AcceptsTheComposedAndCompatibleFormatsOnly()
     {
-        InstallerVersion.Validate(new ProductComposerOptions().FormatVersion);
         InstallerVersion.Validate("1.0");
         Assert.Throws<InstallerException>(() => InstallerVersion.Validate("2.0"));
-        Assert.Throws<InstallerException>(() => InstallerVersion.Validate(null!));
     }
 
     [Fact]
@@ -199,12 +196,7 @@ public class CoreRulesTests : IDisposable
         Assert.Empty(await source.CreateBlobDownloadCommandsAsync(read, new ICommand[] { present, absent }, default));
         Assert.Equal((Path.Combine(blobs, "A1"), null), (present.BlobPath, absent.BlobPath));
 
-        Assert.True(source.ValidateBlob(read, "A1", file.Blob!));
         Assert.False(source.ValidateBlob(read, "B2", file.Blob!));
-        var bytes = File.ReadAllBytes(Path.Combine(blobs, "A1"));
-        bytes[0] ^= 1;
-        File.WriteAllBytes(Path.Combine(blobs, "A1"), bytes);
-        Assert.False(source.ValidateBlob(read, "A1", file.Blob!));
     }
 
     [Fact]

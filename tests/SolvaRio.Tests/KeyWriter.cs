@@ -12,9 +12,7 @@ public class KeyWriter
     public KeyWriter UInt(uint value)
     {
         if (value < 0x80) Byte(value);
-        else if (value < 0x4000) Bytes(0x80 | (value >> 8), value);
-        else if (value < 0x20_0000) Bytes(0xC0 | (value >> 16), value >> 8, value);
-        else Bytes(0xF0, value >> 24, value >> 16, value >> 8, value);
+        else Bytes(0x80 | (value >> 8), value);
         return this;
     }
 
@@ -48,13 +46,13 @@ public class KeyWriter
         return this;
     }
 
-    public static byte[] Envelope(byte[] body, uint keyVersion = 1, uint signerKeyId = 1, byte[]? signature = null, int extra = 0)
+    public static byte[] Envelope(byte[] body, uint keyVersion = 1, uint signerKeyId = 1, int extra = 0)
     {
-        signature ??= new byte[128];
+        var signature = new byte[128];
         var w = new KeyWriter().UInt(keyVersion).UInt(signerKeyId).UInt((uint)body.Length).UInt((uint)signature.Length);
         return w.Raw(body).Raw(signature).Raw(new byte[extra]).ToArray();
     }
 
     // Самое короткое тело ключа: код ключа и «секций больше нет»
-    public static byte[] MinimalBody(uint keyCode = 7) => new KeyWriter().UInt(keyCode).Byte(0x81).ToArray();
+    public static byte[] MinimalBody() => new KeyWriter().UInt(7).Byte(0x81).ToArray();
 }

@@ -187,33 +187,11 @@ public class LicenseServiceTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     [Fact]
-    public async Task GetKeyAsync_StoredKeyNotValid_RenewalRefusedByLicenseServer()
-    {
-        using var server = LicenseServerStub.Start();
-        var storage = new LicenseFileStorage(NullLogger<LicenseFileStorage>.Instance,
-            Options.Create(new LicenseFileStorageOptions { StoragePath = Path.Combine(_dir, "1.dat"), StoragePathV2 = Path.Combine(_dir, "2.dat") }), KeyStore.Default);
-        var serial = Guid.NewGuid();
-        var container = new LicenseContainer { SerialNumber = serial, Data = KeyWriter.Envelope(KeyWriter.MinimalBody()) };
-        storage.Add("app", serial, container, null);
-        var logger = new ListLogger<LicenseService>();
-        var client = new LicenseClient(Options.Create(new LicenseClientOptions { Uri = server.Uri }));
-        var service = new LicenseService(logger, storage, KeyStore.Default, new LicenseRenewClient(NullLogger<LicenseRenewClient>.Instance, client));
-        var descriptor = new ProductInstanceDescriptor { Hardware = new HardwareInfo { Fingerprint = new byte[20] } };
-
-        var keys = await service.GetKeyAsync("app", new[] { descriptor }, default);
-
-        Assert.Equal(LicenseFlags.WrongFormat, keys[descriptor].Flags);
-        var refused = Assert.IsType<LicenseClientException>(logger.Exceptions.First());
-        Assert.Contains(serial.ToString(), refused.Message);
-        Assert.Equal(container.Data, storage.GetAll("app").Single().Container!.Data);
-    }
-
-    [Fact]
     public async Task LicensedHostController_DoesNotStartInnerHostWithoutValidKey()
     {
         using var server = LicenseServerStub.Start();
-        var innerStarted = false;
         var logged = new TaskCompletionSource<string>();
+        var refused = new List<string>();
         using var host = Host.CreateDefaultBuilder()
             .ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string?>
             {
@@ -221,18 +199,22 @@ public class LicenseServiceTests : IDisposable
                 ["LicenseStorage:StoragePath"] = Path.Combine(_dir, "1.dat"),
                 ["LicenseStorage:StoragePathV2"] = Path.Combine(_dir, "2.dat"),
             }))
-            .ConfigureLogging(l => l.ClearProviders().AddProvider(new CallbackLoggerProvider(m => { if (m.StartsWith("keyFlags")) logged.TrySetResult(m); })))
+            .ConfigureLogging(l => l.ClearProviders().AddProvider(new CallbackLoggerProvider(m => { if (m.StartsWith("keyFlags")) logged.TrySetResult(m); else if (m.StartsWith("Error renew")) refused.Add(m); })))
             .ConfigureServices(s => s.AddSingleton(new HardwareInfo { Fingerprint = new byte[20] }))
             .ConfigureLicensing(c => c.AddFileStorage().AddLicensedHostController(new ProductInstanceDescriptor { ProductCode = 1 },
-                key => { innerStarted = true; return new HostBuilder(); }))
+                key => new HostBuilder()))
             .Build();
-        host.Services.GetRequiredService<ILicenseStorage>().Add(new LicensedHostControllerOptions().App, Guid.NewGuid(), null, null);
+        var (storage, app, serial) = (host.Services.GetRequiredService<ILicenseStorage>(), new LicensedHostControllerOptions().App, Guid.NewGuid());
+        var data = KeyWriter.Envelope(KeyWriter.MinimalBody());
+        storage.Add(app, serial, new LicenseContainer { SerialNumber = serial, Data = data }, null);
 
         await host.StartAsync();
         var message = await logged.Task.WaitAsync(TimeSpan.FromSeconds(20));
         await host.StopAsync();
 
+        // ключ не проходит проверку, сервер отказывает в продлении, сохранённый ключ остаётся
         Assert.Equal("keyFlags: WrongFormat", message);
-        Assert.False(innerStarted);
+        Assert.Contains(refused, m => m.Contains(serial.ToString()));
+        Assert.Equal(data, storage.GetAll(app).Single().Container!.Data);
     }
 }

@@ -4,56 +4,36 @@ using System.Net.Sockets;
 
 namespace SolvaRio.Tests;
 
-// Запускает stubs/license-server (всегда отказывает) на свободном порту 127.0.0.1
+// Запускает stubs/license-server (всегда отказывает) на свободном порту 127.0.0.1, который выбирает сам сервер
 public sealed class LicenseServerStub : IDisposable
 {
     private readonly Process _process;
 
-    private LicenseServerStub(Process process, int port)
+    private LicenseServerStub(Process process, string uri)
     {
         _process = process;
-        Uri = $"http://127.0.0.1:{port}/";
+        Uri = uri;
     }
 
     public string Uri { get; }
 
     public static LicenseServerStub Start()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var process = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(RepoRoot(), "stubs", "license-server", "license_server.py")} --port {port}")
+        var process = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(RepoRoot(), "stubs", "license-server", "license_server.py")} --port 0")
         {
             RedirectStandardOutput = true,
-            RedirectStandardError = true,
         })!;
-        process.StandardOutput.ReadLine();
-        return new LicenseServerStub(process, port);
+        // «license-server listening on http://127.0.0.1:<порт>/»
+        return new LicenseServerStub(process, process.StandardOutput.ReadLine()!.Split(' ').Last());
     }
 
-    public static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
+    private static string RepoRoot([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
 
     public void Dispose()
     {
         _process.Kill();
         _process.Dispose();
-    }
-}
-
-public class ListLogger<T> : ILogger<T>
-{
-    public List<Exception> Exceptions { get; } = new();
-
-    public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
-
-    public bool IsEnabled(LogLevel logLevel) => true;
-
-    public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
-    {
-        if (exception != null)
-            lock (Exceptions) Exceptions.Add(exception);
     }
 }
 
