@@ -1,4 +1,5 @@
 using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
 using SolvaRio.Installer;
 using SolvaRio.Installer.Commands;
 using SolvaRio.Installer.Json;
@@ -228,5 +229,15 @@ public class CoreRulesTests : IDisposable
         Assert.Empty(await cloud.CreateBlobDownloadCommandsAsync(read, new ICommand[] { unpack }, default));
 
         Assert.Equal(new[] { "/Demo/product.1.0.json", "/Demo/product.beta.json", "/Demo/product.json", "/Nope/product.json", "/Demo/1.0/product.json", "/Demo/1.0/A1" }, server.Requests);
+
+        // блоб, передача которого замирает после заголовков: через 30 с ошибка транспорта, которую повторяет политика скачивания
+        var stalled = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        stalled.Start();
+        var failed = Assert.ThrowsAsync<InvalidOperationException>(() => host.Services.GetRequiredService<CloudHttpClient>().DownloadAsync(
+            new Uri($"http://{stalled.LocalEndpoint}/Demo/1.0/A1"), new FileInfo(Path.Combine(_dir, "stalled")), new Progress<(long, long?)>(), NullLogger<BlobDownloadCommand>.Instance, default));
+        using var connection = await stalled.AcceptTcpClientAsync();
+        await connection.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\n"u8.ToArray());
+        Assert.Equal("Cannot read from transport (timeout)", (await failed).Message);
+        stalled.Stop();
     }
 }

@@ -24,7 +24,7 @@ namespace SolvaRio.Installer
                 {
                     bytesRead = await source.ReadAsync(buffer, cts.Token).ConfigureAwait(false);
                 }
-                catch (TaskCanceledException e) when (e.CancellationToken == ctst.Token)
+                catch (TaskCanceledException e) when (ctst.IsCancellationRequested)
                 {
                     throw new InvalidOperationException("Cannot read from transport (timeout)", e);
                 }
