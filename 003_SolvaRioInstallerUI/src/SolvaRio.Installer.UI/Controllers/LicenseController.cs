@@ -49,7 +49,7 @@ public class LicenseController : ILicenseController
                 var licenseHardwareIdExists = false;
                 if (license.Container.LicenseModel != "Floating")
                 {
-                    var fingerprints = lc.Key.HardwareFingerprints?.Select(Convert.ToBase64String).ToList();
+                    var fingerprints = lc.Key?.HardwareFingerprints?.Select(Convert.ToBase64String).ToList();
                     var localFingerprint = Convert.ToBase64String(_hardwareInfo.Fingerprint);
 
                     if (fingerprints != null)
@@ -61,7 +61,7 @@ public class LicenseController : ILicenseController
                     }
                     else
                     {
-                        var products = lc.Key.Products?.ToList();
+                        var products = lc.Key?.Products?.ToList();
                         if (products != null)
                         {
                             licenseHardwareIdExists = true;
@@ -129,6 +129,7 @@ public class LicenseController : ILicenseController
             }
         } catch (Exception e)
         {
+            TogglePopupWindow.Hide("WaitPopup");
             if (e is TaskCanceledException)
             {
                 WeakReferenceMessenger.Default.Send(new ShowInfoPopupMessage
@@ -138,7 +139,6 @@ public class LicenseController : ILicenseController
                 });
                 return;
             }
-            TogglePopupWindow.Hide("WaitPopup");
             WeakReferenceMessenger.Default.Send(new ShowInfoPopupMessage
             {
                 MessageText = e.Message,
@@ -251,13 +251,13 @@ public class LicenseController : ILicenseController
 
         if (container.LicenseModel != "Floating")
         {
-            var hardwareFingerprints = lic.Key.HardwareFingerprints?.Select(Convert.ToBase64String).ToList();
+            var hardwareFingerprints = lic.Key?.HardwareFingerprints?.Select(Convert.ToBase64String).ToList();
             var localFingerprint = Convert.ToBase64String(_hardwareInfo.Fingerprint);
 
             var localFingerprintExists = hardwareFingerprints?.Any(f => f == localFingerprint);
             if (!localFingerprintExists.GetValueOrDefault())
             {
-                var products = lic.Key.Products?.ToList();
+                var products = lic.Key?.Products?.ToList();
                 if (products == null)
                 {
                     WeakReferenceMessenger.Default.Send(new ShowMessagePopupMessage()
@@ -310,7 +310,11 @@ public class LicenseController : ILicenseController
         {
             try
             {
-                await RenewAsync(license, ct);
+                if (!await RenewAsync(license, ct))
+                {
+                    WeakReferenceMessenger.Default.Send(new CloseWaitPopupMessage());
+                    return;
+                }
                 
                 await ViewAsync(ct);
 
@@ -342,16 +346,17 @@ public class LicenseController : ILicenseController
         }
     }
 
-    private async Task RenewAsync(ILicenseStorageItem item, CancellationToken ct)
+    private async Task<bool> RenewAsync(ILicenseStorageItem item, CancellationToken ct)
     {
         try
         {
-            var container = await _renewClient.RenewSafeAsync(item.SerialNumber,
+            var container = await _renewClient.RenewAsync(item.SerialNumber,
                 new List<ProductInstanceDescriptor> { new() { Hardware = _hardwareInfo } }, item.RenewOptions, ct);
 
             var d = LicenseParser.Parse(item.Container);
 
             _storage.Update(null, item.SerialNumber, container);
+            return true;
         }
         catch (Exception e)
         {
@@ -362,7 +367,7 @@ public class LicenseController : ILicenseController
                     MessageText = "Operation canceled",
                     InfoPopupType = InfoPopupType.Error
                 });
-                return;
+                return false;
             }
             
             WeakReferenceMessenger.Default.Send(new ShowInfoPopupMessage
@@ -370,6 +375,7 @@ public class LicenseController : ILicenseController
                 MessageText = e.Message,
                 InfoPopupType = InfoPopupType.Error
             });
+            return false;
         }
     }
 

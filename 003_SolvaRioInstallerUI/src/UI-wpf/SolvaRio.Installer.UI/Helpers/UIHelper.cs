@@ -30,7 +30,14 @@ public static class UIHelper
             }
             else if (!string.IsNullOrEmpty(childName))
             {
-                if (child is not FrameworkElement frameworkElement || frameworkElement.Name != childName) continue;
+                if (child is not FrameworkElement frameworkElement || frameworkElement.Name != childName)
+                {
+                    foundChild = FindVisualChild<T>(child, childName);
+
+                    if (foundChild is not null) break;
+
+                    continue;
+                }
 
                 foundChild = (T)child;
                 break;

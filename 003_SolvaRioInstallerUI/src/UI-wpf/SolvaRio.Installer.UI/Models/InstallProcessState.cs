@@ -46,6 +46,7 @@ public class InstallProcessState : ObservableObject
         {
             _totalPackages = value;
             OnPropertyChanged(nameof(TotalStageCommands));
+            OnPropertyChanged(nameof(CommandDescription));
         }
     }
 
@@ -56,6 +57,7 @@ public class InstallProcessState : ObservableObject
         {
             _installedPackages = value;
             OnPropertyChanged(nameof(StageCommandsCompleted));
+            OnPropertyChanged(nameof(CommandDescription));
         }
     }
 
@@ -96,6 +98,7 @@ public class InstallProcessState : ObservableObject
         {
             _additionalInfo = value;
             OnPropertyChanged(nameof(AdditionalInfo));
+            OnPropertyChanged(nameof(CommandDescription));
         }
     }
 

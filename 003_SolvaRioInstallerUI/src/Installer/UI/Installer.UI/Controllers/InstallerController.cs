@@ -361,7 +361,7 @@ namespace SolvaRio.Installer.UI.Controllers
             var offlineVersion = offlineProductRef?.Version;
             if (offlineVersion != null)
             {
-                if (String.Compare(cloudVersion, offlineVersion) > 0)
+                if (cloudVersion != null && new Version(cloudVersion) > new Version(offlineVersion))
                 {
                     return AppOfflineInstallerState.Outdated;
                 }
