@@ -231,13 +231,12 @@ public class CoreRulesTests : IDisposable
         Assert.Equal(new[] { "/Demo/product.1.0.json", "/Demo/product.beta.json", "/Demo/product.json", "/Nope/product.json", "/Demo/1.0/product.json", "/Demo/1.0/A1" }, server.Requests);
 
         // блоб, передача которого замирает после заголовков: через 30 с ошибка транспорта, которую повторяет политика скачивания
-        var stalled = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        using var stalled = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         stalled.Start();
         var failed = Assert.ThrowsAsync<InvalidOperationException>(() => host.Services.GetRequiredService<CloudHttpClient>().DownloadAsync(
             new Uri($"http://{stalled.LocalEndpoint}/Demo/1.0/A1"), new FileInfo(Path.Combine(_dir, "stalled")), new Progress<(long, long?)>(), NullLogger<BlobDownloadCommand>.Instance, default));
         using var connection = await stalled.AcceptTcpClientAsync();
         await connection.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nContent-Length: 2\r\n\r\n"u8.ToArray());
         Assert.Equal("Cannot read from transport (timeout)", (await failed).Message);
-        stalled.Stop();
     }
 }
