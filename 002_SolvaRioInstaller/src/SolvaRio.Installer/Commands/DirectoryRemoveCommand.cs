@@ -7,9 +7,9 @@ namespace SolvaRio.Installer.Commands
     public class DirectoryRemoveCommand : ICommand
     {
         private string? _path;
-        private readonly InstallerDiagnostics<DesktopLinkDeleteCommand> _diag;
+        private readonly InstallerDiagnostics<DirectoryRemoveCommand> _diag;
 
-        public DirectoryRemoveCommand(InstallerDiagnostics<DesktopLinkDeleteCommand>? diag = null)
+        public DirectoryRemoveCommand(InstallerDiagnostics<DirectoryRemoveCommand>? diag = null)
         {
             _diag = diag;
         }

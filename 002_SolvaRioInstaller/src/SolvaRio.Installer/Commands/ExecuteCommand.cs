@@ -7,13 +7,13 @@ namespace SolvaRio.Installer.Commands
 {
     public class ExecuteCommand : ICommand
     {
-        private readonly InstallerDiagnostics<EmptyDirectoryDeleteCommand> _diag;
+        private readonly InstallerDiagnostics<ExecuteCommand> _diag;
 
         public CommandStage Priority { get; } = CommandStage.Configuring;
         public string Executable { get; set; } = default!;
         public string? Arguments { get; set; }
 
-        public ExecuteCommand(InstallerDiagnostics<EmptyDirectoryDeleteCommand>? diag = null)
+        public ExecuteCommand(InstallerDiagnostics<ExecuteCommand>? diag = null)
         {
             _diag = diag;
         }
