@@ -77,21 +77,21 @@ public class FileUsageFinder
             if (res != 0)
                 throw new FileUsageFinderException("Could not register resource.");
 
-            uint pnProcInfoNeeded = 0;
             uint pnProcInfo = 0;
-            res = RmGetList(handle, out var lpdwRebootReasons, ref pnProcInfoNeeded, null, ref pnProcInfo);
+            uint lpdwRebootReasons = RmRebootReasonNone;
+            res = RmGetList(handle, out var pnProcInfoNeeded, ref pnProcInfo, null, ref lpdwRebootReasons);
             if (res == 0)
                 return processes;
             if (res != ERROR_MORE_DATA)
                 throw new FileUsageFinderException("Could not get size of list processes locking resource.");
 
-            pnProcInfoNeeded = lpdwRebootReasons;
-            var processInfo = new RM_PROCESS_INFO[pnProcInfoNeeded];
-            if (RmGetList(handle, out _, ref pnProcInfoNeeded, processInfo, ref pnProcInfo) != 0)
+            pnProcInfo = pnProcInfoNeeded;
+            var processInfo = new RM_PROCESS_INFO[pnProcInfo];
+            if (RmGetList(handle, out _, ref pnProcInfo, processInfo, ref lpdwRebootReasons) != 0)
                 throw new FileUsageFinderException("Could not get list processes locking resource.");
 
-            processes.Capacity = (int)pnProcInfoNeeded;
-            for (int i = 0; i < pnProcInfoNeeded; i++)
+            processes.Capacity = (int)pnProcInfo;
+            for (int i = 0; i < pnProcInfo; i++)
             {
                 try
                 {
