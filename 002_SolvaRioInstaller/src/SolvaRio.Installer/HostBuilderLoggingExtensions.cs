@@ -55,13 +55,13 @@ public static class HostBuilderLoggingExtensions
     {
         private readonly JsonValueFormatter _valueFormatter;
         private readonly string _groupName;
-        private readonly bool _isSandbox;
+        private readonly bool _isDebug;
 
-        public MessageFormatter(string groupName, bool isSandbox, JsonValueFormatter valueFormatter = null)
+        public MessageFormatter(string groupName, bool isDebug, JsonValueFormatter valueFormatter = null)
         {
             _groupName = !string.IsNullOrEmpty(groupName) ? groupName + " " : string.Empty;
             _valueFormatter = valueFormatter ?? new JsonValueFormatter("$type");
-            _isSandbox = isSandbox;
+            _isDebug = isDebug;
         }
 
         public void Format(LogEvent logEvent, TextWriter output)
@@ -96,7 +96,7 @@ public static class HostBuilderLoggingExtensions
             if (logEvent.Exception != null)
                 output.Write(Environment.NewLine + logEvent.Exception);
 
-            if (_isSandbox)
+            if (_isDebug)
             {
                 FormatProperties(logEvent, output);
             }

@@ -14,7 +14,6 @@ public static class InstallerDiagnostics
     static InstallerDiagnostics()
     {
         Source = new(SourceName);
-        Source = new(SourceName);
         Listener = new(Source);
     }
 
