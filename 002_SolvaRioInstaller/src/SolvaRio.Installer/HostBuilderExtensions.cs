@@ -37,7 +37,7 @@ public static class HostBuilderExtensions
         hb.ConfigureServices((hbc, services) =>
         {
             services.AddSingleton(typeof(InstallerDiagnostics<>))
-                .Configure<OfflineBlobSourceOptions>(hbc.Configuration.GetSection("OfflineSource"))
+                .Configure<OfflineBlobSourceOptions>(hbc.Configuration.GetSection(OfflineBlobSourceOptions.SectionName))
                 .AddSingleton<OfflineBlobSource>()
                 .AddSingleton<MixedBlobSource>()
                 .ConfigureCloudBlobSource(hbc.Configuration)
@@ -45,7 +45,7 @@ public static class HostBuilderExtensions
                 .AddScoped<IController, Controller>()
                 .AddScoped<ILicenseController, LicenseController>()
                 .AddSingleton<ICurrentUser, CurrentUserWindows>()
-                .Configure<ControllerOptions>(hbc.Configuration.GetSection("Controller"))
+                .Configure<ControllerOptions>(hbc.Configuration.GetSection(ControllerOptions.SectionName))
                 .PostConfigure<ControllerOptions>(PostConfigureControllerOptions)
                 .TryAddEnumerable(ServiceDescriptor.Singleton<IHttpMessageHandlerBuilderFilter, LoggingHttpMessageHandlerBuilderFilter>());
 
@@ -114,7 +114,7 @@ public static class HostBuilderExtensions
 
     public static IServiceCollection ConfigureCloudBlobSource(this IServiceCollection services, IConfiguration configuration)
     {
-        services.Configure<CloudBlobSourceOptions>(configuration.GetSection("CloudSource"))
+        services.Configure<CloudBlobSourceOptions>(configuration.GetSection(CloudBlobSourceOptions.SectionName))
             .AddSingleton<CloudBlobSource>()
             .AddSingleton<DownloadPolicyOptions>()
             .ConfigureInstallerHttpClient();
