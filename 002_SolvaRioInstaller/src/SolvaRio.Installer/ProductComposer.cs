@@ -318,7 +318,7 @@ namespace SolvaRio.Installer
             {
                 ThrowIfFileNotExists();
 
-                var directoryLinkFeature = new DesktopLinkFeature
+                var desktopLinkFeature = new DesktopLinkFeature
                 {
                     Directory = DirectoryBuilder.Directory,
                     File = File,
@@ -326,9 +326,9 @@ namespace SolvaRio.Installer
                     Description = caption
                 };
 
-                configure?.Invoke(directoryLinkFeature);
+                configure?.Invoke(desktopLinkFeature);
 
-                (ModuleBuilder.Module.Features ?? (ModuleBuilder.Module.Features = new List<IFeature>())).Add(directoryLinkFeature);
+                (ModuleBuilder.Module.Features ?? (ModuleBuilder.Module.Features = new List<IFeature>())).Add(desktopLinkFeature);
 
                 return this;
             }

@@ -71,7 +71,7 @@ public class ProductMakeOffline
 				commands.Add((cloudSource.CreateBlobDownloadCommand(Product, blob.Key, blob.Value, interPath), 0));
 			}
 
-			commands.Add((ServiceProvider.CreateInstance<BlobCopyCommand>().Init(interPath, offlineSource.GetBlobPath(Product, blob.Key)), blob.Value.Length)); //Выполняем копирование blob в the offline cache
+			commands.Add((ServiceProvider.CreateInstance<BlobCopyCommand>().Init(interPath, offlineSource.GetBlobPath(Product, blob.Key)), blob.Value.Length)); //Выполняем копирование blob в офлайн-кеш
 		}
 
 		await Progress.OnStageStartedAsync(Product, CommandStage.Download, commands.Count, ct);

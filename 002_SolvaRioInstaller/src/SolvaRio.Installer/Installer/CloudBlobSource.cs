@@ -44,8 +44,7 @@ public class CloudBlobSource : IBlobSource
         }
 
         var uri = new Uri(((ISourceInfo)product).SourceUri, blobKey ?? "");
-        var result = _serviceProvider.CreateInstance<BlobDownloadCommand>().Init(uri, targetPath);
-        return result;
+        return _serviceProvider.CreateInstance<BlobDownloadCommand>().Init(uri, targetPath);
     }
 
     public Task<List<ICommand>> CreateBlobDownloadCommandsAsync(Product product, IEnumerable<ICommand> commands, CancellationToken ct)

@@ -7,7 +7,7 @@ public class ConditionJsonConverter : InferredObjectJsonConverter<ICondition>
 {
 	protected override ICondition ReadContent(string typeName, ref Utf8JsonReader reader, JsonSerializerOptions options)
 	{
-		ICondition condition = typeName switch
+		return typeName switch
 		{
 			nameof(FileCondition) => JsonSerializer.Deserialize<FileCondition>(ref reader, options)!,
 			nameof(DriverCondition) => JsonSerializer.Deserialize<DriverCondition>(ref reader, options)!,
@@ -17,6 +17,5 @@ public class ConditionJsonConverter : InferredObjectJsonConverter<ICondition>
 				Message = @"Invalid condition type " + typeName + @". Your installer app is likely outdated and needs to be updated."
 			}
 		};
-		return condition;
 	}
 }

@@ -9,7 +9,7 @@ public class FeatureJsonConverter : InferredObjectJsonConverter<IFeature>
 {
 	protected override IFeature ReadContent(string typeName, ref Utf8JsonReader reader, JsonSerializerOptions options)
 	{
-		IFeature feature = typeName switch
+		return typeName switch
 		{
 			nameof(ContentFeature) => JsonSerializer.Deserialize<ContentFeature>(ref reader, options)!,
 			nameof(ProcessingFeature) => JsonSerializer.Deserialize<ProcessingFeature>(ref reader, options)!,
@@ -25,6 +25,5 @@ public class FeatureJsonConverter : InferredObjectJsonConverter<IFeature>
 			nameof(RegisterAppInstallationFeature) => JsonSerializer.Deserialize<RegisterAppInstallationFeature>(ref reader, options)!,
 			_ => throw new JsonException()
 		};
-		return feature;
 	}
 }

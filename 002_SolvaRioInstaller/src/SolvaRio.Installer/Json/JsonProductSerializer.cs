@@ -49,11 +49,11 @@ public static class JsonProductSerializer
 			item.ResolveReferences(product, module);
 		}
 
-		foreach (var item in (module.Directories ?? Enumerable.Empty<Model.Directory>()))
+		foreach (var directory in (module.Directories ?? Enumerable.Empty<Model.Directory>()))
 		{
-			foreach (var item2 in (item.Files ?? Enumerable.Empty<Model.File>()))
+			foreach (var file in (directory.Files ?? Enumerable.Empty<Model.File>()))
 			{
-				item2.ResolveReferences(product, module);
+				file.ResolveReferences(product, module);
 			}
 		}
 	}
