@@ -91,9 +91,9 @@ namespace SolvaRio.Installer.UI
             }
 
             string installerUITargetPath = installerUI.Properties["targetPath"].ToString();
-            string currentloke = AppDomain.CurrentDomain.BaseDirectory;
+            string currentLocation = AppDomain.CurrentDomain.BaseDirectory;
 
-            if(String.Compare(installerUITargetPath, currentloke) == 0)
+            if(String.Compare(installerUITargetPath, currentLocation) == 0)
             {
                 _applicationViewModel.IsPortable = false;
                 return false;

@@ -131,8 +131,8 @@ public partial class AppFooterView : UserControl
                     MessagePopupButtons = UninstallAppButtons
                 });
 
-                var resultText = UIHelper.FindVisualChild<Popup>(this, "dropDownButtonList");
-                resultText.IsOpen = false;
+                var popup = UIHelper.FindVisualChild<Popup>(this, "dropDownButtonList");
+                popup.IsOpen = false;
             }
         };
 
@@ -338,7 +338,7 @@ public partial class AppFooterView : UserControl
             ProductCode = AppDetails.ProductCode
         });
 
-        var resultText = UIHelper.FindVisualChild<Popup>(this, "dropDownButtonList");
-        resultText.IsOpen = false;
+        var popup = UIHelper.FindVisualChild<Popup>(this, "dropDownButtonList");
+        popup.IsOpen = false;
     }
 }
