@@ -341,8 +341,8 @@ namespace SolvaRio.Licensing.AppServices
                 return default;
             }
 
-            using var md5 = SHA256.Create();
-            return md5.ComputeHash(stream);
+            using var sha256 = SHA256.Create();
+            return sha256.ComputeHash(stream);
         }
 
         private ReadOnlyMemory<byte> GetFileHash()
@@ -353,8 +353,7 @@ namespace SolvaRio.Licensing.AppServices
             }
 
             using FileStream stream = new FileStream(_options.StoragePathV2, FileMode.Open, FileAccess.Read, FileShare.Read);
-            var hash = GetHash(stream);
-            return hash;
+            return GetHash(stream);
         }
 
         private class UpdateEventHandler : IDisposable
