@@ -95,7 +95,10 @@ public class CliTests : IDisposable
     public async Task View_ShowsAvailableVersionModulesAndProperties()
     {
         var (code, output) = await Run("view", "Demo");
+        var unknown = await Run("view", "Nope");
 
+        Assert.Equal((int)ExitCode.GeneralError, unknown.Code);
+        Assert.Contains("could not be found", unknown.Output);
         Assert.Equal(0, code);
         Assert.Contains("Available: 2.0.0", output);
         Assert.Contains("Local Installed: ---", output);
@@ -143,6 +146,7 @@ public class CliTests : IDisposable
     [Fact]
     public async Task CheckForUpdatesAndUpdate_FollowTheNewVersion()
     {
+        var none = await Run("check-for-updates", "Demo");
         await InstallV1();
         File.WriteAllText(Path.Combine(_target, "user.ini"), "mine");
         var marker = Path.Combine(_dir, "started");
@@ -155,6 +159,8 @@ public class CliTests : IDisposable
         var after = await Run("check-for-updates");
         var again = await Run("update", "Demo");
 
+        Assert.Equal((int)ExitCode.GeneralError, none.Code);
+        Assert.Contains("could not be found", none.Output);
         Assert.Equal(1, before.Code);
         Assert.Equal(0, update.Code);
         Assert.Equal("echo v2", File.ReadAllText(Path.Combine(_target, "run.sh")));

@@ -104,6 +104,7 @@ public class CoreRulesTests : IDisposable
 
         Assert.Equal("/options/App/M/{unknown}", ProductHandler.InterpolateString(module, product, options, "{targetPath}/{name}/{unknown}"));
         Assert.Equal("P", ProductHandler.InterpolateString(null, product, options, "{name}"));
+        Assert.Equal("/options/P.P", ProductHandler.InterpolateString(null, product, options, "{root}/{name}.{name}"));
         Assert.Null(ProductHandler.InterpolateString(module, product, options, null));
     }
 
@@ -224,6 +225,7 @@ public class CoreRulesTests : IDisposable
         unpack.Init(read.Modules[0].Directories[0].Files[0], Path.Combine(_dir, "target", "a.txt"));
         var download = Assert.Single(await cloud.CreateBlobDownloadCommandsAsync(read, new ICommand[] { unpack }, default));
         Assert.Equal(Path.Combine(_dir, "cache", "A1"), unpack.BlobPath);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => download.ExecuteAsync(new CancellationToken(true)));
         await download.ExecuteAsync(default);
         // скачанный целый блоб в кэше второй раз не скачивается
         Assert.Empty(await cloud.CreateBlobDownloadCommandsAsync(read, new ICommand[] { unpack }, default));

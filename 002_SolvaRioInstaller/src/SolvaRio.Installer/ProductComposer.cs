@@ -131,7 +131,8 @@ namespace SolvaRio.Installer
 
                         if (Path.GetExtension(this.Product.IconRelativePath) == ".ico")
                         {
-                            image = new Icon(ms).ToBitmap();
+                            using var icon = new Icon(ms);
+                            image = icon.ToBitmap();
                         }
                         else
                         {
@@ -141,7 +142,8 @@ namespace SolvaRio.Installer
                         }
 
                         using var msTarget = new MemoryStream();
-                        image.Save(msTarget, ImageFormat.Png);
+                        using (image)
+                            image.Save(msTarget, ImageFormat.Png);
                         msTarget.Seek(0, SeekOrigin.Begin);
                         var strB64 = Convert.ToBase64String(msTarget.ToArray());
 

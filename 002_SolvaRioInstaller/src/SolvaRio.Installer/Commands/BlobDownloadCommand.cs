@@ -78,9 +78,9 @@ namespace SolvaRio.Installer.Commands
                     }
                 }, ct);
             }
-            catch (Exception exception)
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                throw new DownloadException(exception.Message + "\n" + _uri?.ToString(), exception.InnerException);
+                throw new DownloadException(exception.Message + "\n" + _uri?.ToString(), exception);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -39,7 +40,7 @@ namespace SolvaRio.Installer.Commands
 
             key.SetValue("DisplayName", ProductName);
             key.SetValue("DisplayVersion", ProductVersion ?? string.Empty);
-            key.SetValue("InstallDate", DateTime.Today.ToString("yyyyMMdd"));
+            key.SetValue("InstallDate", DateTime.Today.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
             key.SetValue("NoModify", 1, RegistryValueKind.DWord);
             key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
 

@@ -289,7 +289,7 @@ public abstract class BaseInstallerController : IController
             if (opened.Length > 0)
             {
                 var opApp = opened[0].MainModule!.FileName;
-                if (targetPath == opApp)
+                if (Path.GetFullPath(targetPath).IsEqualRelPath(opApp))
                 {
                     switch (product.ProductUpdatePolicy)
                     {
@@ -363,7 +363,7 @@ public abstract class BaseInstallerController : IController
             {
                 process.Kill();
             }
-            catch (Exception) { }
+            catch (InvalidOperationException) { }
         }
 
         Task.WaitAll(waitProcesses);

@@ -56,7 +56,7 @@ namespace SolvaRio.Installer
 		}
 
 		public static string Combine(this DirectoryInfo self, params string[] paths) =>
-			Path.Combine(new string[] { self.FullName }.Union(paths).ToArray());
+			Path.Combine(new string[] { self.FullName }.Concat(paths).ToArray());
 
 		public static string FormatSize(this long value)
 			=> FormatSize(new long?(value));

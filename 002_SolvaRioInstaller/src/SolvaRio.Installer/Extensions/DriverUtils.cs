@@ -10,7 +10,9 @@ namespace SolvaRio.Installer
             Version minimalVersionParsed = new Version(minimalVersion);
 
             using (var searcher = new ManagementObjectSearcher("select DeviceID, DriverVersion from Win32_PnPSignedDriver"))
-                foreach (var obj in searcher.Get())
+            using (var drivers = searcher.Get())
+                foreach (var obj in drivers)
+                using (obj)
                 {
                     var deviceId = (string?)obj.Properties["DeviceID"]?.Value;
                     if(deviceId!.StartsWith(expectedDeviceId))

@@ -50,6 +50,7 @@ namespace SolvaRio.Installer
             Console.WriteLine($"Channel: {channel}");
 
             var productRef = await _blobSource.GetProductRefAsync(productCode, productVersion, channel, ct);
+            if (productRef == null) throw new InstallerException($"The Product \"{productCode}\" could not be found");
             InstallerVersion.Validate(productRef.FormatVersion);
 
             var localProduct = _localConfiguration?.InstalledProducts?
@@ -489,7 +490,7 @@ namespace SolvaRio.Installer
                 return 0;
             }
 
-            var product = _localConfiguration.InstalledProducts.Where(p => p.Code == productCode).FirstOrDefault();
+            var product = _localConfiguration.InstalledProducts?.Where(p => p.Code == productCode).FirstOrDefault();
             if (product == null)
             {
                 throw new InstallerException($"The Product \"{productCode}\" could not be found");

@@ -261,7 +261,7 @@ public abstract class ProductHandler
             var pos = str.IndexOf("{" + propKeys[i] + "}");
             if (pos != -1)
             {
-                str = str.Substring(0, pos) + props[propKeys[i]] + str.Substring(pos + propKeys[i].Length + 2);
+                str = str.Replace("{" + propKeys[i] + "}", props[propKeys[i]]);
                 propKeys.RemoveAt(i);
                 // re-check all properties
                 i = -1;
