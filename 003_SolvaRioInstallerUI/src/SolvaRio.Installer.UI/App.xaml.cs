@@ -126,6 +126,7 @@ public class App : IHostedService
             if (!CheckAlreadyRunning())
             {
                 _applicationLifetime.StopApplication();
+                return;
             }
 
             var splash = _serviceProvider.GetRequiredService<SplashScreenWindow>();

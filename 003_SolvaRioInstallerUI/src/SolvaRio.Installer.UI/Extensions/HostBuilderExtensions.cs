@@ -90,7 +90,6 @@ public static class HostBuilderExtensions
                         {
                             FileName = exeName,
                             WorkingDirectory = dir,
-                            Arguments = string.Join(' ', Environment.GetCommandLineArgs()) + " --elevated",
                             UseShellExecute = true,
                             CreateNoWindow = false,
                             Verb = "runas",
@@ -98,6 +97,8 @@ public static class HostBuilderExtensions
                 EnableRaisingEvents = true
 
             };
+            foreach (var argument in Environment.GetCommandLineArgs().Skip(1).Append("--elevated"))
+                p.StartInfo.ArgumentList.Add(argument);
 
             p.Start();
         }
@@ -114,7 +115,6 @@ public static class HostBuilderExtensions
                         {
                             FileName = exeName,
                             WorkingDirectory = dir,
-                            Arguments = string.Join(' ', Environment.GetCommandLineArgs()) + " --elevated",
                             UseShellExecute = false,
                             CreateNoWindow = false,
                             Verb = "runas",
@@ -122,6 +122,8 @@ public static class HostBuilderExtensions
                 EnableRaisingEvents = true
 
             };
+            foreach (var argument in Environment.GetCommandLineArgs().Skip(1).Append("--elevated"))
+                p.StartInfo.ArgumentList.Add(argument);
 
             p.Start();
         }

@@ -55,7 +55,7 @@ public static class UIHelper
     public static T FindLogicalChild<T>(DependencyObject parent, string childName = null)
         where T : DependencyObject
     {
-        return (T)LogicalTreeHelper.FindLogicalNode(parent, childName);
+        return LogicalTreeHelper.FindLogicalNode(parent, childName) as T;
     }
     
     public static BitmapImage ConvertBase64ToBitmapImage(string base64EncodedImage)

@@ -27,7 +27,7 @@ public static class TogglePopupWindow
         if (delayHideSeconds != 0)
         {
             await Task.Delay(TimeSpan.FromSeconds(delayHideSeconds));
-            Hide(name);
+            Hide(name, parent);
         }
     }
 

@@ -46,7 +46,9 @@ public class ApplicationViewModel: ObservableObject
         get => _installedApps;
         set
         {
+            _installedApps.CollectionChanged -= InstalledAppsOnCollectionChanged;
             _installedApps = value;
+            _installedApps.CollectionChanged += InstalledAppsOnCollectionChanged;
             OnPropertyChanged(nameof(InstalledApps));
         }
     }

@@ -106,6 +106,7 @@ public class LicenseItemModel : ObservableObject
         {
             _licenseModel = value;
             OnPropertyChanged("LicenseModel");
+            OnPropertyChanged("HardwareIdVisibility");
         }
     }
 

@@ -81,7 +81,7 @@ public partial class InstallDirectoriesStep : BaseInstallerFlowStep, IInstallerF
     {
         var dilogSelector = new CommonOpenFileDialog
         {
-            InitialDirectory = AppInstallDirectory,
+            InitialDirectory = directoryType == nameof(CacheInstallDirectory) ? CacheInstallDirectory : AppInstallDirectory,
             IsFolderPicker = true,
         };
 
@@ -99,6 +99,6 @@ public partial class InstallDirectoriesStep : BaseInstallerFlowStep, IInstallerF
         }
     }
 
-    private string GetTotalFreeSpace(string path) => DriveInfo.GetDrives()
-        .First(x => x.Name == Path.GetPathRoot(path)).TotalFreeSpace.FormatSize();
+    private string GetTotalFreeSpace(string path) => (DriveInfo.GetDrives()
+        .FirstOrDefault(x => string.Equals(x.Name, Path.GetPathRoot(path), StringComparison.OrdinalIgnoreCase))?.TotalFreeSpace).FormatSize();
 }
