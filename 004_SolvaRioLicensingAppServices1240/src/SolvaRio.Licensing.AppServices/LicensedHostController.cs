@@ -74,7 +74,7 @@ namespace SolvaRio.Licensing.AppServices
                     }
 
                     await host.StartAsync(stoppingToken);
-                    stoppingToken.Register(() => host.StopAsync());
+                    stoppingToken.Register(() => host.StopAsync().ContinueWith(_ => host.Dispose()).Wait());
                 }
 
                 if (host == null)
